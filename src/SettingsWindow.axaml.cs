@@ -10,7 +10,7 @@ public partial class SettingsWindow : Window
     public SettingsWindow()
     {
         InitializeComponent();
-        DataContext = new SettingsWindowViewModel();
+        DataContext = new SettingsWindowViewModel(this);
     }
 
     private void OnCloseClick(object? sender, RoutedEventArgs e) => Close();
