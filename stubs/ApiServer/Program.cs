@@ -43,6 +43,7 @@ public static class Program
         var response = context.Response;
         string path = context.Request.Url!.LocalPath;
         string releases = Path.Combine(dataDir, "releases");
+        string release = Path.Combine(releases, Path.GetFileName(path));
         Console.WriteLine($"{context.Request.HttpMethod} {path}");
 
         if (path == "/api/auth")
@@ -66,10 +67,10 @@ public static class Program
         {
             Send(response, File.ReadAllText(Path.Combine(dataDir, "CHANGELOG.md")), "text/markdown; charset=utf-8");
         }
-        else if (path.StartsWith("/releases/") && File.Exists(Path.Combine(releases, Path.GetFileName(path))))
+        else if (path.StartsWith("/releases/") && File.Exists(release))
         {
             response.ContentType = "application/octet-stream";
-            response.OutputStream.Write(File.ReadAllBytes(Path.Combine(releases, Path.GetFileName(path))));
+            response.OutputStream.Write(File.ReadAllBytes(release));
         }
         else
         {
