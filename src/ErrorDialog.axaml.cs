@@ -38,8 +38,9 @@ public partial class ErrorDialog : Window
 
     private void OnPrimaryClick(object? sender, RoutedEventArgs e)
     {
-        // Any exception from the action is swallowed, so the window still closes.
-        try { _primaryAction?.Invoke(); } catch { /* ignore */ }
+        // A failing action leaves the window open with the failure in place of the message.
+        try { _primaryAction?.Invoke(); }
+        catch (Exception ex) { MessageText.Text = ex.Message; return; }
         Close();
     }
 

@@ -75,7 +75,7 @@ public class SettingsTests
     }
 
     [AvaloniaFact]
-    public void Error_dialog_button_closes_even_when_its_action_throws()
+    public void Error_dialog_stays_open_with_the_failure_when_its_action_throws()
     {
         var owner = new Window();
         owner.Show();
@@ -84,14 +84,15 @@ public class SettingsTests
         ErrorDialog.Show(owner, "Заголовок", "Причина", "Повторить", () =>
         {
             ran = true;
-            throw new InvalidOperationException();
+            throw new InvalidOperationException("Сбой");
         });
 
         var dialog = Assert.IsType<ErrorDialog>(Assert.Single(owner.OwnedWindows));
         Assert.Equal("Причина", dialog.FindControl<TextBlock>("MessageText")!.Text);
         Click((Button)dialog.FindControl<TextBlock>("PrimaryButtonText")!.Parent!);
         Assert.True(ran);
-        Assert.False(dialog.IsVisible);
+        Assert.Equal("Сбой", dialog.FindControl<TextBlock>("MessageText")!.Text);
+        Assert.True(dialog.IsVisible);
     }
 
     [AvaloniaFact]
