@@ -25,12 +25,13 @@ public static class Program
         var listener = new HttpListener();
         listener.Prefixes.Add(prefix);
         listener.Start();
+        string root = Path.GetFullPath(dataDir);
         _ = Task.Run(async () =>
         {
             while (listener.IsListening)
             {
                 var context = await listener.GetContextAsync();
-                try { Serve(context, Path.GetFullPath(dataDir), prefix); }
+                try { Serve(context, root, prefix); }
                 catch (Exception ex) { context.Response.StatusCode = 500; Console.Error.WriteLine(ex.Message); }
                 finally { context.Response.Close(); }
             }
